@@ -59,23 +59,23 @@ internal static class Setup {
     // ours, but "ours" is not a reason to trust paths inside it.
     static long Unpack(string into) {
         long total = 0;
-        // The trailing backslash matters. Without it, root "C:\a\s" would accept an entry
+        // The trailing separator matters. Without it, root "C:\a\s" would accept an entry
         // resolving to "C:\a\s2\x".
-        string root = Path.GetFullPath(into).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(into).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         using (Stream raw = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.zip")) {
             if (raw == null) throw new InvalidOperationException("this Setup carries no app");
             using (var zip = new ZipArchive(raw, ZipArchiveMode.Read)) {
                 foreach (ZipArchiveEntry entry in zip.Entries) {
                     // Zip names use '/', so they are converted before the directory check below.
-                    string rel = entry.FullName.Replace('/', '\\');
+                    string rel = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
                     string full = Path.GetFullPath(Path.Combine(into, rel));
                     if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("an entry points outside the app folder: " + entry.FullName);
 
                     // Directory entries carry no data, but creating them keeps empty folders from
                     // the payload.
-                    if (rel.EndsWith("\\")) {
+                    if (rel.EndsWith(Path.DirectorySeparatorChar.ToString())) {
                         Directory.CreateDirectory(full);
                         continue;
                     }
@@ -137,8 +137,8 @@ internal static class Installed {
     }
 
     public static void WriteShortcut() {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
-        object shell = Activator.CreateInstance(shellType);
+        object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+        Type shellType = shell.GetType();
         object link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { Shortcut });
         Type T = link.GetType();
         T.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { Exe });
