@@ -140,13 +140,13 @@ internal static class Installed {
         object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         Type shellType = shell.GetType();
         object link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { Shortcut });
-        Type T = link.GetType();
-        T.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { Exe });
-        T.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { Dir });
+        Type linkType = link.GetType();
+        linkType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { Exe });
+        linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { Dir });
         // ",0" selects the first icon in the exe.
-        T.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { Exe + ",0" });
-        T.InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] { Baked.AppName });
-        T.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
+        linkType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { Exe + ",0" });
+        linkType.InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] { Baked.AppName });
+        linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
     }
 
     // HKCU, so no elevation anywhere in the product.
